@@ -182,7 +182,7 @@ namespace WipService
 					case (16) :
 						throw(new Exception("Dont currently support DataType.TypedObject"));
 					default :
-						throw(new Exception("Unknown type:"+((int)b[index])));
+						throw(new Exception("Unknown type:"+datatype));
 				}
 			}
 			return amf;
@@ -425,6 +425,9 @@ namespace WipService
 		}
 
 	}
+
+	public delegate void LCFunctionHandler(string function, ArrayList parameters);
+	public delegate void LCStatusHandler(string status, string connection, string function, ArrayList parameters);
 
 	public class LC : IDisposable
 	{

@@ -4,6 +4,9 @@ using System.Windows.Forms;
 
 namespace WipService
 {
+	public delegate void DebuggerFunctionHandler();
+	public delegate void addTextDelegate(string s);
+
 	public class Debugger : Form
 	{
 		public Debugger()

@@ -1,0 +1,32 @@
+using System.Collections;
+using System.Threading;
+using WipService;
+using Xunit;
+
+public class ServiceTests
+{
+	class StartedService : Service
+	{
+		public void Start() {
+			OnStart(new string[0]);
+		}
+		public void Stop() {
+			OnStop();
+		}
+	}
+
+	[Fact]
+	public void ServiceLogsACallAndLeavesOnStop() {
+		StartedService service = new StartedService();
+		service.Start();
+		using (LC flash = new LC()) {
+			flash.send("localhost:wipservice", "sayHello", new ArrayList { "hello", "world" });
+			flash.PollChannel();
+			for (int i = 0; i < 50 && !LoggerTests.ReadLog().Contains("sayHello ( hello world )"); i++)
+				Thread.Sleep(100);
+			service.Stop();
+			Assert.Contains("Received sayHello ( hello world )", LoggerTests.ReadLog());
+			Assert.True(flash.connectTo("wipservice"));
+		}
+	}
+}
