@@ -7,10 +7,10 @@ public class ServiceTests
 {
 	class StartedService : Service
 	{
-		public void Start() {
+		public void RunOnStart() {
 			OnStart(new string[0]);
 		}
-		public void Stop() {
+		public void RunOnStop() {
 			OnStop();
 		}
 	}
@@ -18,13 +18,13 @@ public class ServiceTests
 	[Fact]
 	public void ServiceLogsACallAndLeavesOnStop() {
 		StartedService service = new StartedService();
-		service.Start();
+		service.RunOnStart();
 		using (LC flash = new LC()) {
 			flash.send("localhost:wipservice", "sayHello", new ArrayList { "hello", "world" });
 			flash.PollChannel();
 			for (int i = 0; i < 50 && !LoggerTests.ReadLog().Contains("sayHello ( hello world )"); i++)
 				Thread.Sleep(100);
-			service.Stop();
+			service.RunOnStop();
 			Assert.Contains("Received sayHello ( hello world )", LoggerTests.ReadLog());
 			Assert.True(flash.connectTo("wipservice"));
 		}
