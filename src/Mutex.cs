@@ -64,13 +64,13 @@ namespace WipService
 		/// <param name="milliseconds"></param>
 		/// <returns>true once this process holds it, false when the time runs out</returns>
 		public bool GetMutexMapping(int milliseconds) {
+			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
 			try {
 				if (!mutex.WaitOne(milliseconds))
 					return false;
 			} catch (AbandonedMutexException) {
 				// its last owner ended without releasing it, it is ours now
 			}
-			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
 			while (lockfile != null) {
 				try {
 					lockfile.Lock(0, 1);
