@@ -28,7 +28,7 @@ public class AMFMessageTests
 		AMFMessage got = AMFMessage.parse(b);
 		Assert.Equal(sent.clockticks, got.clockticks);
 		Assert.Equal(new object[] { "localhost:b", "localhost", true, false, 3.0, 8.0, "f", "hi", big, 1.5, true, null },
-			Sub(got));
+			Params(got));
 	}
 
 	[Fact]
@@ -47,7 +47,7 @@ public class AMFMessageTests
 		return s;
 	}
 
-	static object[] Sub(AMFMessage amf) {
+	static object[] Params(AMFMessage amf) {
 		object[] o = new object[amf.Length()];
 		for (int i = 0; i < o.Length; i++)
 			o[i] = amf.getParam(i);
