@@ -410,7 +410,7 @@ namespace WipService
 
 				for (int i=0;i<amfarraylist.Count;i++) {
 					s+= amfarraylist[i];
-					if (i<=amfarraylist.Count) {
+					if (i<amfarraylist.Count-1) {
 						s+=", ";
 					}
 				}
@@ -500,6 +500,9 @@ namespace WipService
 
 		bool CloseMapping() {
 			Logger.log("CloseMapping");
+			if (mmfv != null) mmfv.Close();
+			if (mmf != null) mmf.Close();
+			if (omegamutex != null) omegamutex.Close();
 			return true;
 		}
 
@@ -733,16 +736,13 @@ namespace WipService
 
 										int ptr = listenersOffset;
 										for (int i=0;i<al.Count;i++) {
-											char[] name = ((string[])al[i])[0].ToCharArray();
-											char[] path = ((string[])al[i])[1].ToCharArray();
-											for (int k=0;k<name.Length;k++) {
-												mmfv.WriteByte((byte)name[k],ptr++);
+											foreach (string part in (string[])al[i]) {
+												char[] chars = part.ToCharArray();
+												for (int k=0;k<chars.Length;k++) {
+													mmfv.WriteByte((byte)chars[k],ptr++);
+												}
+												mmfv.WriteByte((byte)0,ptr++);
 											}
-											mmfv.WriteByte((byte)0,ptr++);
-											for (int k=0;k<path.Length;k++) {
-												mmfv.WriteByte((byte)path[k],ptr++);
-											}
-											mmfv.WriteByte((byte)0,ptr++);
 										}
 										// completes the list
 										mmfv.WriteByte((byte)0,ptr++);

@@ -58,6 +58,10 @@ namespace WipService
 		public MemoryMappedFileView CreateView(long offset, long size) {
 			return new MemoryMappedFileView(map.CreateViewAccessor(offset, size));
 		}
+
+		public void Close() {
+			map.Dispose();
+		}
 	}
 
 	public class MemoryMappedFileView
@@ -85,6 +89,10 @@ namespace WipService
 
 		public void WriteByte(byte value, int position) {
 			view.Write(position, value);
+		}
+
+		public void Close() {
+			view.Dispose();
 		}
 	}
 

@@ -91,6 +91,18 @@ namespace WipService
 				lockfile.Unlock(0, 1);
 			mutex.ReleaseMutex();
 		}
+
+		/// <summary>
+		/// Release the handles.  Closing the lock file drops every lock this process holds on it,
+		/// so it is closed while holding the named mutex, when no other Mutex of this process holds the lock
+		/// </summary>
+		public void Close() {
+			mutex.WaitOne();
+			if (lockfile != null)
+				lockfile.Close();
+			mutex.ReleaseMutex();
+			mutex.Close();
+		}
 	}
 
 	public class MutexFailedException : Exception

@@ -24,6 +24,18 @@ public class LCTests
 		}
 	}
 
+	// the shared table of listeners, up to its end mark
+	static string Listeners() {
+		MemoryMappedFile mmf = MemoryMappedFile.OpenFile("MacromediaFMOmega", false);
+		MemoryMappedFileView view = mmf.CreateView(0, 0);
+		byte[] b = new byte[view.Size];
+		view.ReadBytes(b);
+		view.Close();
+		mmf.Close();
+		string s = System.Text.Encoding.ASCII.GetString(b, 40976, b.Length - 40976);
+		return s.Substring(0, s.IndexOf("\0\0"));
+	}
+
 	[Fact]
 	public void ConnectRegistersTheFullNameOnce() {
 		using (LC a = new LC())
@@ -76,8 +88,10 @@ public class LCTests
 		try {
 			using (LC a = new LC())
 			using (LC b = new LC())
-			using (LC c = new LC()) {
+			using (LC c = new LC())
+			using (LC d = new LC()) {
 				b.connectTo("sleeper");
+				d.connectTo("bystander");
 				a.send("localhost:sleeper", "sayHello", new ArrayList());
 				for (int i = 0; i < 21; i++)
 					a.PollChannel();
@@ -85,6 +99,7 @@ public class LCTests
 				a.PollChannel();
 				Assert.Equal(new object[] { "error localhost:sleeper sayHello" }, events.ToArray());
 				Assert.True(c.connectTo("sleeper"));
+				Assert.Contains("localhost:bystander\0::3\0::1\0", Listeners());
 			}
 		} finally {
 			Listen(false);
