@@ -58,7 +58,7 @@ namespace WipService
             // FileShare.Read lets readers view it meanwhile, but a second concurrent writer fails.
             FileStream fileStream = new FileStream(AppDomain.CurrentDomain.BaseDirectory + "\\wipservice.log", FileMode.Append, FileAccess.Write, FileShare.Read);
             // ASCII turns any non-ASCII character into '?'.
-            StreamWriter streamWriter = new StreamWriter((System.IO.Stream)fileStream, System.Text.Encoding.ASCII);
+            StreamWriter streamWriter = new StreamWriter(fileStream, System.Text.Encoding.ASCII);
             // The timestamp is local time, formatted by the current culture.
             streamWriter.WriteLine(DateTime.Now + "\t" + s);
             streamWriter.Flush();
