@@ -35,7 +35,7 @@ namespace WipService
 			}
 		}
 		private bool closed = false;
-		private static DebuggerFunctionHandler c;
+		private static DebuggerFunctionHandler closelisteners;
 		/// <summary>
 		/// Static, so all Debugger windows share one listener list; Synchronized accessors on a
 		/// static member lock the type.
@@ -43,11 +43,11 @@ namespace WipService
 		public static event DebuggerFunctionHandler DebuggerCloseEvent {
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add {
-				c = (DebuggerFunctionHandler)System.Delegate.Combine(c, value);
+				closelisteners = (DebuggerFunctionHandler)System.Delegate.Combine(closelisteners, value);
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove {
-				c = (DebuggerFunctionHandler)System.Delegate.Remove(c, value);
+				closelisteners = (DebuggerFunctionHandler)System.Delegate.Remove(closelisteners, value);
 			}
 		}
 
@@ -60,7 +60,7 @@ namespace WipService
 		{
 			// Set before notifying listeners, so later addText calls append nothing.
 			closed = true;
-			c();
+			closelisteners();
 		}
 		void Button1Click(object sender, EventArgs e)
 		{
