@@ -205,7 +205,6 @@ namespace WipService
 
 			for (int i=0;i<amfarraylist.Count;i++) {
 				try {
-					amfarraylist[i].GetType();
 
 					if (amfarraylist[i].GetType().Equals(System.Type.GetType("System.String")) && ((string)amfarraylist[i]).Length <= 65535) {
 
@@ -245,7 +244,7 @@ namespace WipService
 						Array.Copy(b,0,c,0,b.Length);
 
 						// add the datatype of the parameter to the new byte array									
-						c[start]= (byte)0x0C;
+						c[start]= 0x0C;
 						
 						// for a long string the next 4 bytes is always the strings length
 						c[start+1] = (byte)(((((string)amfarraylist[i]).Length)>>24)&0xff);
@@ -541,12 +540,12 @@ namespace WipService
 							for (int k=0;k<chars.Length;k++) {
 								mmfv.WriteByte((byte)chars[k],ptr++);
 							}
-							mmfv.WriteByte((byte)0,ptr++);
+							mmfv.WriteByte(0,ptr++);
 						}
 					}
 					// completes the list
-					mmfv.WriteByte((byte)0,ptr++);
-					mmfv.WriteByte((byte)0,ptr++);	
+					mmfv.WriteByte(0,ptr++);
+					mmfv.WriteByte(0,ptr++);	
 					Logger.log("  "+fullname+" - removed");
 				} else {
 					Logger.log("  Failed to remove channel.  Could not find "+fullname);
@@ -601,12 +600,12 @@ namespace WipService
 							for (int k=0;k<chars.Length;k++) {
 								mmfv.WriteByte((byte)chars[k],ptr++);
 							}
-							mmfv.WriteByte((byte)0,ptr++);
+							mmfv.WriteByte(0,ptr++);
 						}
 					}
 					// completes the list
-					mmfv.WriteByte((byte)0,ptr++);
-					mmfv.WriteByte((byte)0,ptr++);
+					mmfv.WriteByte(0,ptr++);
+					mmfv.WriteByte(0,ptr++);
 					connectedto=name;
 					Logger.log("  connected successfully "+name);
 				} else {
@@ -741,12 +740,12 @@ namespace WipService
 												for (int k=0;k<chars.Length;k++) {
 													mmfv.WriteByte((byte)chars[k],ptr++);
 												}
-												mmfv.WriteByte((byte)0,ptr++);
+												mmfv.WriteByte(0,ptr++);
 											}
 										}
 										// completes the list
-										mmfv.WriteByte((byte)0,ptr++);
-										mmfv.WriteByte((byte)0,ptr++);	
+										mmfv.WriteByte(0,ptr++);
+										mmfv.WriteByte(0,ptr++);	
 										Logger.log("  "+conn+" - removed");
 									}
 									// mark that its been read already
